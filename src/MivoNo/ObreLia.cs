@@ -118,7 +118,7 @@ namespace MivoNo
         {
             m_nThreshold = 128;
             m_bIsFinishScan = true;
-            CScanGlobal.m_strTempSavePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\ADFTemp\\";;
+            CScanGlobal.m_strTempSavePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + Path.DirectorySeparatorChar + "ADFTemp" + Path.DirectorySeparatorChar;
         }
 
         /// <summary>
@@ -240,7 +240,7 @@ namespace MivoNo
             // 2550 becomes 2544. The left and top edges are not rounded.
             g_SetPara.nScanArea_x2 = (g_SetPara.nScanArea_x2 >> 3) << 3;
             g_SetPara.nScanArea_y2 = (g_SetPara.nScanArea_y2 >> 3) << 3;
-            m_strSavePath = strFileFolder + "\\";
+            m_strSavePath = strFileFolder + Path.DirectorySeparatorChar;
 
             g_SetPara.bUltrasonicDetect = bUltrasonicDetect;
             // These driver-side options are fixed regardless of the arguments. In particular,
