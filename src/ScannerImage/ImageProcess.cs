@@ -69,7 +69,10 @@ namespace ScannerImage
             if (bGrayscale)
             {
                 byte[] color = src;
-                src = GetPixels(Map(img, stride, (x, y, c) => Level(color, y * stride + x * 3)), out stride);
+                using (Bitmap gray = Map(img, stride, (x, y, c) => Level(color, y * stride + x * 3)))
+                {
+                    src = GetPixels(gray, out stride);
+                }
             }
             return Map(img, stride, (x, y, c) => Math.Abs(Sum3x3(src, stride, img.Width, img.Height, x, y, c, SobelX))
                                                + Math.Abs(Sum3x3(src, stride, img.Width, img.Height, x, y, c, SobelY)));
