@@ -68,10 +68,13 @@ namespace ScannerImage
             byte[] src = GetPixels(img, out stride);
             if (bGrayscale)
             {
-                byte[] color = src;
-                using (Bitmap gray = Map(img, stride, (x, y, c) => Level(color, y * stride + x * 3)))
+                for (int y = 0; y < img.Height; y++)
                 {
-                    src = GetPixels(gray, out stride);
+                    for (int x = 0; x < img.Width; x++)
+                    {
+                        int i = y * stride + x * 3;
+                        src[i] = src[i + 1] = src[i + 2] = (byte)Level(src, i);
+                    }
                 }
             }
             return Map(img, stride, (x, y, c) => Math.Abs(Sum3x3(src, stride, img.Width, img.Height, x, y, c, SobelX))
