@@ -63,6 +63,13 @@ namespace MivoNo.Tests
                     Assert.Equal(new Size(800, 1000), saved.Size);
                 }
             }
+
+            // A page the driver leaves empty is dropped, and the job still ends.
+            File.WriteAllBytes(Path.Combine(m_strPages, "page3.jpg"), new byte[0]);
+            reports = Scan(Forms.nScanSourceTypes.SOURCE_ADF, Forms.nScanModeTypes.nMODE_GRAY, 250, 4);
+
+            Assert.Equal(new[] { 1, 1, 1, 0 }, reports.ConvertAll(r => r.Key));
+            Assert.Equal("", reports[3].Value);
         }
 
         [Fact]

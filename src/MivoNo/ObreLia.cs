@@ -23,7 +23,7 @@ namespace MivoNo
         /// Set by the callback when the driver reports the end of the job or an error. The image
         /// thread keeps polling until this is true and every listed file has been handled.
         /// </summary>
-        internal static bool m_bSpiScanFileComplete = false;
+        internal static volatile bool m_bSpiScanFileComplete = false;
     }
 
     internal class CSpiScan
@@ -100,6 +100,8 @@ namespace MivoNo
         private string m_strSavePath;
         private string m_strTempPath;
         PFSCANNINGCALLBACK m_fScanningCallback;
+        // Keeps the delegate handed to ADF_StartScan alive while the driver may still call it.
+        PFSCANNINGCALLBACK m_fSpiScanCallback;
         private bool m_bIsFinishScan;
         private bool m_bIsPreview;
         private Thread imgProcessThread;
@@ -378,9 +380,8 @@ namespace MivoNo
             Marshal.FreeHGlobal(pnt);
             nError = ADF_SetParameters(m_strTempPath, null, setPara);
 
-            // The delegate is created inline. Nothing in this class keeps a reference to it while
-            // the driver may still call it.
-            nError = ADF_StartScan(new PFSCANNINGCALLBACK(ScanImgCallback));
+            m_fSpiScanCallback = new PFSCANNINGCALLBACK(ScanImgCallback);
+            nError = ADF_StartScan(m_fSpiScanCallback);
         }
 
         /// <summary>
@@ -500,7 +501,8 @@ namespace MivoNo
             //<Call SetParameters function>
             nError = ADF_SetParameters(m_strTempPath, strTime, setPara); //"MMddyy-HHmmss"
 
-            nError = ADF_StartScan(new PFSCANNINGCALLBACK(ScanImgCallback));
+            m_fSpiScanCallback = new PFSCANNINGCALLBACK(ScanImgCallback);
+            nError = ADF_StartScan(m_fSpiScanCallback);
         }
 
         /// <summary>
@@ -536,9 +538,6 @@ namespace MivoNo
             {
                 do
                 {
-                    // Reset on every pass, so the counter never passes 1 and the delete-after-5
-                    // branch below is never reached. Small files are retried every 500 ms.
-                    nSkewErrorCount = 0; //reset counter
                     if (CScanGlobal.m_strSpiScanFile.Count > nScannedCount)
                     {
                         fi = new FileInfo(strSrcFilePath + CScanGlobal.m_strSpiScanFile[nScannedCount]);
@@ -551,14 +550,20 @@ namespace MivoNo
                         {//save as jpg
                             strDesFileName = strDesFilePath + fi.Name;
                         }
-                        // A file of 64 bytes or fewer is treated as still being written.
+                        // A file of 64 bytes or fewer is treated as still being written. It is
+                        // retried every 500 ms and deleted on the fifth try.
                         if (fi.Length <= 64)
                         {
                             nSkewErrorCount++;
                             if (m_bIsFinishScan && nSkewErrorCount == 5)
                             {
                                 File.Delete(fi.FullName);
+                                nSkewErrorCount = 0; //reset counter
                                 nScannedCount++;
+                                if (nScannedCount == CScanGlobal.m_strSpiScanFile.Count && CScanGlobal.m_bSpiScanFileComplete)
+                                {
+                                    m_fScanningCallback(0, ""); //the last page was empty
+                                }
                                 continue;
                             }
                             else
