@@ -86,7 +86,7 @@ namespace MivoNo
         public static extern int GetKeyStatus(ref byte bKey);
 
         // Calibration
-        [DllImport("ADFspi_tw.dll", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("ADFSpi_tw.dll", CallingConvention = CallingConvention.StdCall)]
         public static extern int MnShadingScan();
 
         private int m_nADFScanCount;
