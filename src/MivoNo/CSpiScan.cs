@@ -738,12 +738,12 @@ namespace MivoNo
 
         public byte GetKeyStatus()
         {
-            byte m_bKey = 0;
+            byte bKey = 0;
             // 0xF0 is returned when the native call does not return 1. Otherwise the driver's key
             // byte is returned.
-            if (GetKeyStatus(ref m_bKey) != 1)
+            if (GetKeyStatus(ref bKey) != 1)
                 return 0xF0;
-            return m_bKey;
+            return bKey;
         }
 
         public bool GetPaperStatus()
@@ -791,24 +791,24 @@ namespace MivoNo
         /// </summary>
         private static unsafe Bitmap ColorConvertTo1Bit(Bitmap input, int nThreshold)
         {
-            Byte[] SetPixel = { 128, 64, 32, 16, 8, 4, 2, 1 };
-            Bitmap m_Bitmap = new Bitmap(input.Width, input.Height, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
-            m_Bitmap.SetResolution(input.HorizontalResolution, input.VerticalResolution);
+            Byte[] bitMasks = { 128, 64, 32, 16, 8, 4, 2, 1 };
+            Bitmap output = new Bitmap(input.Width, input.Height, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
+            output.SetResolution(input.HorizontalResolution, input.VerticalResolution);
 
-            Byte[,] m_Byte = new Byte[input.Width, input.Height];
-            System.Drawing.Imaging.BitmapData mImage = input.LockBits(new Rectangle(0, 0, input.Width, input.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            Byte[,] levels = new Byte[input.Width, input.Height];
+            System.Drawing.Imaging.BitmapData inputData = input.LockBits(new Rectangle(0, 0, input.Width, input.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             try
             {
-                byte* mPoint = (byte*)mImage.Scan0;
-                Byte[] mLine = new Byte[mImage.Stride];
-                for (int j = 0; j < mImage.Height; j++)
+                byte* inputRow = (byte*)inputData.Scan0;
+                Byte[] inputLine = new Byte[inputData.Stride];
+                for (int j = 0; j < inputData.Height; j++)
                 {
-                    Marshal.Copy((IntPtr)mPoint, mLine, 0, mLine.Length);
+                    Marshal.Copy((IntPtr)inputRow, inputLine, 0, inputLine.Length);
                     for (int i = 0; i < input.Width; i++)
                     {
-                        m_Byte[i, j] = (Byte)mLine[i * 3 + 1];//G
+                        levels[i, j] = (Byte)inputLine[i * 3 + 1];//G
                     }
-                    mPoint = mPoint + mImage.Stride;
+                    inputRow = inputRow + inputData.Stride;
                 }
             }
             catch (Exception e)
@@ -817,24 +817,24 @@ namespace MivoNo
             }
             finally
             {
-                input.UnlockBits(mImage);
+                input.UnlockBits(inputData);
             }
-            System.Drawing.Imaging.BitmapData m_Image = m_Bitmap.LockBits(new Rectangle(0, 0, m_Bitmap.Width, m_Bitmap.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
+            System.Drawing.Imaging.BitmapData outputData = output.LockBits(new Rectangle(0, 0, output.Width, output.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
             try
             {
-                Byte* m_Point = (Byte*)m_Image.Scan0;
-                for (int j = 0; j < m_Image.Height; j++)
+                Byte* outputRow = (Byte*)outputData.Scan0;
+                for (int j = 0; j < outputData.Height; j++)
                 {
                     // A fresh zeroed row each time, so bits are only ever set and never carried
                     // from the row before.
-                    Byte[] m_Line = new Byte[m_Image.Stride];
+                    Byte[] outputLine = new Byte[outputData.Stride];
                     for (int i = 0; i < input.Width; i++)
                     {
-                        if (m_Byte[i, j] > nThreshold)
-                            m_Line[i / 8] |= SetPixel[i % 8];
+                        if (levels[i, j] > nThreshold)
+                            outputLine[i / 8] |= bitMasks[i % 8];
                     }
-                    Marshal.Copy(m_Line, 0, (IntPtr)m_Point, m_Image.Stride);
-                    m_Point = m_Point + m_Image.Stride;
+                    Marshal.Copy(outputLine, 0, (IntPtr)outputRow, outputData.Stride);
+                    outputRow = outputRow + outputData.Stride;
                 }
             }
             catch (Exception e)
@@ -843,9 +843,9 @@ namespace MivoNo
             }
             finally
             {
-                m_Bitmap.UnlockBits(m_Image);
+                output.UnlockBits(outputData);
             }
-            return m_Bitmap;
+            return output;
         }
 
         /// <summary>
@@ -854,24 +854,24 @@ namespace MivoNo
         /// </summary>
         private static unsafe Bitmap GrayConvertTo1Bit(Bitmap input, int nThreshold)
         {
-            Byte[] SetPixel = { 128, 64, 32, 16, 8, 4, 2, 1 };
-            Bitmap m_Bitmap = new Bitmap(input.Width, input.Height, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
-            m_Bitmap.SetResolution(input.HorizontalResolution, input.VerticalResolution);
+            Byte[] bitMasks = { 128, 64, 32, 16, 8, 4, 2, 1 };
+            Bitmap output = new Bitmap(input.Width, input.Height, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
+            output.SetResolution(input.HorizontalResolution, input.VerticalResolution);
 
-            Byte[,] m_Byte = new Byte[input.Width, input.Height];
-            System.Drawing.Imaging.BitmapData mImage = input.LockBits(new Rectangle(0, 0, input.Width, input.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+            Byte[,] levels = new Byte[input.Width, input.Height];
+            System.Drawing.Imaging.BitmapData inputData = input.LockBits(new Rectangle(0, 0, input.Width, input.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
             try
             {
-                byte* mPoint = (byte*)mImage.Scan0;
-                Byte[] mLine = new Byte[mImage.Stride];
-                for (int j = 0; j < mImage.Height; j++)
+                byte* inputRow = (byte*)inputData.Scan0;
+                Byte[] inputLine = new Byte[inputData.Stride];
+                for (int j = 0; j < inputData.Height; j++)
                 {
-                    Marshal.Copy((IntPtr)mPoint, mLine, 0, mLine.Length);
+                    Marshal.Copy((IntPtr)inputRow, inputLine, 0, inputLine.Length);
                     for (int i = 0; i < input.Width; i++)
                     {
-                        m_Byte[i, j] = (Byte)mLine[i];
+                        levels[i, j] = (Byte)inputLine[i];
                     }
-                    mPoint = mPoint + mImage.Stride;
+                    inputRow = inputRow + inputData.Stride;
                 }
             }
             catch (Exception e)
@@ -880,22 +880,22 @@ namespace MivoNo
             }
             finally
             {
-                input.UnlockBits(mImage);
+                input.UnlockBits(inputData);
             }
-            System.Drawing.Imaging.BitmapData m_Image = m_Bitmap.LockBits(new Rectangle(0, 0, m_Bitmap.Width, m_Bitmap.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
+            System.Drawing.Imaging.BitmapData outputData = output.LockBits(new Rectangle(0, 0, output.Width, output.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
             try
             {
-                Byte* m_Point = (Byte*)m_Image.Scan0;
-                for (int j = 0; j < m_Image.Height; j++)
+                Byte* outputRow = (Byte*)outputData.Scan0;
+                for (int j = 0; j < outputData.Height; j++)
                 {
-                    Byte[] m_Line = new Byte[m_Image.Stride];
+                    Byte[] outputLine = new Byte[outputData.Stride];
                     for (int i = 0; i < input.Width; i++)
                     {
-                        if (m_Byte[i, j] > nThreshold)
-                            m_Line[i / 8] |= SetPixel[i % 8];
+                        if (levels[i, j] > nThreshold)
+                            outputLine[i / 8] |= bitMasks[i % 8];
                     }
-                    Marshal.Copy(m_Line, 0, (IntPtr)m_Point, m_Image.Stride);
-                    m_Point = m_Point + m_Image.Stride;
+                    Marshal.Copy(outputLine, 0, (IntPtr)outputRow, outputData.Stride);
+                    outputRow = outputRow + outputData.Stride;
                 }
             }
             catch (Exception e)
@@ -904,9 +904,9 @@ namespace MivoNo
             }
             finally
             {
-                m_Bitmap.UnlockBits(m_Image);
+                output.UnlockBits(outputData);
             }
-            return m_Bitmap;
+            return output;
         }
 
         public void Calibration(ref int nError)
