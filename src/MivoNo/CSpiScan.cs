@@ -991,79 +991,79 @@ namespace MivoNo
         public void GetGammaTable(ref uint[] nGammaTable ,int contrast, int brightness, double gamma)
         {
 
-            byte[] array = this.CreateGammaArray(gamma);
+            byte[] gammaCurve = CreateGammaArray(gamma);
 
-            ushort[] array2 = new ushort[256];
+            ushort[] levels = new ushort[256];
 
             // Contrast gain is ((127+c)/127)^2. For example, c=0 gives 1, and c=127 gives 4.
             // Levels are clamped to 0..65535.
-            double num2 = Math.Pow(((double)(127 + contrast) / 127.0), 2.0);
-            double num = 0;
+            double contrastGain = Math.Pow(((double)(127 + contrast) / 127.0), 2.0);
+            double level = 0;
 
             for (int i = 0; i < 256; i++)
             {
                 // Scales 0..255 to 0..65535, about 257 per step, so 255 maps to 65535 when
                 // brightness and contrast are 0.
-                num = (((array[i] + brightness) / 255.0 - 0.5) * num2 + 0.5) * 65535.0;
-                if (num > 65535.0)
+                level = (((gammaCurve[i] + brightness) / 255.0 - 0.5) * contrastGain + 0.5) * 65535.0;
+                if (level > 65535.0)
                 {
-                    num = 65535.0;
+                    level = 65535.0;
                 }
-                else if (num < 0.0)
+                else if (level < 0.0)
                 {
-                    num = 0.0;
+                    level = 0.0;
                 }
-                array2[i] = (ushort)num;
+                levels[i] = (ushort)level;
             }
             for (int j = 0; j < 256; j++)
             {
                 if (j != 255)
                 {
-                    nGammaTable[j] = (uint)array2[j] + ((uint)array2[j + 1] << 16);
-                    nGammaTable[j + 256] = (uint)array2[j] + ((uint)array2[j + 1] << 16);
-                    nGammaTable[j + 512] = (uint)array2[j] + ((uint)array2[j + 1] << 16);
+                    nGammaTable[j] = (uint)levels[j] + ((uint)levels[j + 1] << 16);
+                    nGammaTable[j + 256] = (uint)levels[j] + ((uint)levels[j + 1] << 16);
+                    nGammaTable[j + 512] = (uint)levels[j] + ((uint)levels[j + 1] << 16);
                 }
                 else
                 {
-                    nGammaTable[j] = (uint)array2[j] + ((uint)array2[j] << 16);
-                    nGammaTable[j + 256] = (uint)array2[j] + ((uint)array2[j] << 16);
-                    nGammaTable[j + 512] = (uint)array2[j] + ((uint)array2[j] << 16);
+                    nGammaTable[j] = (uint)levels[j] + ((uint)levels[j] << 16);
+                    nGammaTable[j + 256] = (uint)levels[j] + ((uint)levels[j] << 16);
+                    nGammaTable[j + 512] = (uint)levels[j] + ((uint)levels[j] << 16);
                 }
             }
         }
 
         /// <summary>
         /// Stretches input 0..235 to 0..255, with inputs over 235 set to 255. Then it applies the
-        /// power 1/color, rounded. For example, with color 1.8, input 128 gives about 139, and then
+        /// power 1/gamma, rounded. For example, with gamma 1.8, input 128 gives about 139, and then
         /// about 190.
         /// </summary>
-        private byte[] CreateGammaArray(double color)
+        private byte[] CreateGammaArray(double gamma)
         {
             byte nStart = 0;
             byte nEnd = 235;
-            byte[] array = new byte[256];
+            byte[] stretched = new byte[256];
             int i;
             for (i = 0; i < 256; i++)
             {
                 if (i < nStart)
                 {
-                    array[i] = 0;
+                    stretched[i] = 0;
                 }
                 else if (i > nEnd)
                 {
-                    array[i] = 255;
+                    stretched[i] = 255;
                 }
                 else
                 {
-                    array[i] = (byte)((double)(i - nStart) / (double)(nEnd - nStart) * 255.0);
+                    stretched[i] = (byte)((double)(i - nStart) / (double)(nEnd - nStart) * 255.0);
                 }
             }
-            byte[] array2 = new byte[256];
+            byte[] gammaArray = new byte[256];
             for (int j = 0; j < 256; j++)
             {
-                array2[j] = (byte)Math.Min(255.0, 255.0 * Math.Pow((double)array[j] / 255.0, 1.0 / color) + 0.5);
+                gammaArray[j] = (byte)Math.Min(255.0, 255.0 * Math.Pow((double)stretched[j] / 255.0, 1.0 / gamma) + 0.5);
             }
-            return array2;
+            return gammaArray;
         }
     }
 }
