@@ -222,13 +222,13 @@ namespace MivoNo
             g_SetPara.nScanMode = (int)nScanMode;
             // Snaps the requested resolution down to the nearest supported DPI. For example, 250
             // gives 200 and 1200 gives 600. Anything below 100 falls back to the default of 200.
-            ushort[] nTempArray = { 600, 300, 200, 100 };
+            ushort[] nSupportedDPIs = { 600, 300, 200, 100 };
             g_SetPara.nScanDPI = 200;
-            for (int i = 0; i < nTempArray.Length; i++)
+            for (int i = 0; i < nSupportedDPIs.Length; i++)
             {
-                if (nTempArray[i] <= nRes)
+                if (nSupportedDPIs[i] <= nRes)
                 {
-                    g_SetPara.nScanDPI = nTempArray[i];
+                    g_SetPara.nScanDPI = nSupportedDPIs[i];
                     break;
                 }
             }
@@ -527,7 +527,7 @@ namespace MivoNo
             Bitmap imageRes;
             int nScannedCount = 0;
             int nSavedCount = 0;
-            int nSkewErrorCount = 0;
+            int nEmptyFileTries = 0;
 
             float resolutionX;
 
@@ -554,11 +554,11 @@ namespace MivoNo
                         // retried every 500 ms and deleted on the fifth try.
                         if (fi.Length <= 64)
                         {
-                            nSkewErrorCount++;
-                            if (m_bIsFinishScan && nSkewErrorCount == 5)
+                            nEmptyFileTries++;
+                            if (m_bIsFinishScan && nEmptyFileTries == 5)
                             {
                                 File.Delete(fi.FullName);
-                                nSkewErrorCount = 0; //reset counter
+                                nEmptyFileTries = 0; //reset counter
                                 nScannedCount++;
                                 if (nScannedCount == CScanGlobal.m_strSpiScanFile.Count && CScanGlobal.m_bSpiScanFileComplete)
                                 {
@@ -579,7 +579,7 @@ namespace MivoNo
                             continue;
                         }
 
-                        nSkewErrorCount = 0; //reset counter
+                        nEmptyFileTries = 0; //reset counter
                         // Bytes are loaded into memory so the Bitmap does not lock the temp file,
                         // which is deleted after saving.
                         ms = new MemoryStream(File.ReadAllBytes(fi.FullName));
