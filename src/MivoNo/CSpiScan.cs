@@ -296,7 +296,6 @@ namespace MivoNo
         public void PreviewScan(string strFileFolder, PFSCANNINGCALLBACK pCallback)
         {
             int nError = 0;
-            string strTime;
             ADF_SETPARAMETERS setPara = default(ADF_SETPARAMETERS);
 
             m_bIsPreview = true;
@@ -341,8 +340,6 @@ namespace MivoNo
                     return;
                 }
             }
-
-            strTime = DateTime.Now.ToString("MMddyy-HHmmss");
 
             setPara.nScanSource     = (int)Forms.nScanSourceTypes.SOURCE_FLATBED;
             m_nScanSource = setPara.nScanSource;
@@ -526,7 +523,6 @@ namespace MivoNo
             Bitmap b;
             Bitmap imageRes;
             int nScannedCount = 0;
-            int nSavedCount = 0;
             int nEmptyFileTries = 0;
 
             float resolutionX;
@@ -691,7 +687,6 @@ namespace MivoNo
                         {
                             b.Save(strDesFileName, System.Drawing.Imaging.ImageFormat.Jpeg);
                         }
-                        nSavedCount++;
                         if (b != null)
                         {
                             b.Dispose();
@@ -762,20 +757,19 @@ namespace MivoNo
         {
             try
             {
-                Bitmap imageJpg = srcBmp;
                 Bitmap imageBmp = null;
-                if (imageJpg.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb)
+                if (srcBmp.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb)
                 {
-                    imageBmp = ColorConvertTo1Bit(imageJpg, nThreshold);
+                    imageBmp = ColorConvertTo1Bit(srcBmp, nThreshold);
                 }
                 else
                 {
-                    imageBmp = GrayConvertTo1Bit(imageJpg, nThreshold);
+                    imageBmp = GrayConvertTo1Bit(srcBmp, nThreshold);
                 }
                 imageBmp.Save(strBMPImagePath, System.Drawing.Imaging.ImageFormat.Bmp);
                 System.Threading.Thread.Sleep(100);
 
-                imageJpg.Dispose();
+                srcBmp.Dispose();
                 imageBmp.Dispose();
             }
             catch (Exception e)
@@ -806,7 +800,7 @@ namespace MivoNo
                     Marshal.Copy((IntPtr)inputRow, inputLine, 0, inputLine.Length);
                     for (int i = 0; i < input.Width; i++)
                     {
-                        levels[i, j] = (Byte)inputLine[i * 3 + 1];//G
+                        levels[i, j] = inputLine[i * 3 + 1];//G
                     }
                     inputRow = inputRow + inputData.Stride;
                 }
@@ -869,7 +863,7 @@ namespace MivoNo
                     Marshal.Copy((IntPtr)inputRow, inputLine, 0, inputLine.Length);
                     for (int i = 0; i < input.Width; i++)
                     {
-                        levels[i, j] = (Byte)inputLine[i];
+                        levels[i, j] = inputLine[i];
                     }
                     inputRow = inputRow + inputData.Stride;
                 }
@@ -967,7 +961,7 @@ namespace MivoNo
         Bitmap A4ScaleDown(Bitmap srcBmp, float nResolution)
         {
             int srcWidth = g_SetPara.nScanArea_x2 - g_SetPara.nScanArea_x1;
-            int srcHeight = (int)srcBmp.Height;
+            int srcHeight = srcBmp.Height;
             int xShift;
             if (m_nScanSource == (int)Forms.nScanSourceTypes.SOURCE_FLATBED)
             {
@@ -975,14 +969,14 @@ namespace MivoNo
             }
             else
             {
-                xShift = ((int)srcBmp.Width - (int)srcWidth)>>1;
+                xShift = (srcBmp.Width - srcWidth)>>1;
             }
             int yShift = 0;
-            if (srcBmp.Height < (int)srcHeight)
+            if (srcBmp.Height < srcHeight)
             {
-                srcHeight = (int)srcBmp.Height;
+                srcHeight = srcBmp.Height;
             }
-            Bitmap bitmap = srcBmp.Clone(new Rectangle((int)xShift, yShift, (int)srcWidth, (int)srcHeight), srcBmp.PixelFormat);
+            Bitmap bitmap = srcBmp.Clone(new Rectangle(xShift, yShift, srcWidth, srcHeight), srcBmp.PixelFormat);
             srcBmp.Dispose();
 
             return bitmap;
@@ -997,7 +991,7 @@ namespace MivoNo
 
             // Contrast gain is ((127+c)/127)^2. For example, c=0 gives 1, and c=127 gives 4.
             // Levels are clamped to 0..65535.
-            double contrastGain = Math.Pow(((double)(127 + contrast) / 127.0), 2.0);
+            double contrastGain = Math.Pow((127 + contrast) / 127.0, 2.0);
             double level = 0;
 
             for (int i = 0; i < 256; i++)
@@ -1061,7 +1055,7 @@ namespace MivoNo
             byte[] gammaArray = new byte[256];
             for (int j = 0; j < 256; j++)
             {
-                gammaArray[j] = (byte)Math.Min(255.0, 255.0 * Math.Pow((double)stretched[j] / 255.0, 1.0 / gamma) + 0.5);
+                gammaArray[j] = (byte)Math.Min(255.0, 255.0 * Math.Pow(stretched[j] / 255.0, 1.0 / gamma) + 0.5);
             }
             return gammaArray;
         }
